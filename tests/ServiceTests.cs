@@ -95,5 +95,24 @@ namespace windows_exporter_controller.Tests
             Assert.Empty(Send(""));
             Assert.Equal(new[] { "received command:'x'", "Unknown command: x" }, Send("x\n"));
         }
+
+        [Fact]
+        public void StartsOnceAndStopsWhenTheCountReachesZero()
+        {
+            Assert.Equal(new[] { "received command:'start'", "Starting service: windows_exporter",
+                "Service windows_exporter started successfully." }, Send("start\n"));
+            Assert.Equal(new[] { "received command:'start'", "Service windows_exporter is already running." }, Send("start\n"));
+            Assert.Equal(new[] { "received command:'stop'", "Service windows_exporter is already stopped." }, Send("stop\n"));
+            Assert.Equal(new[] { "received command:'stop'", "Stopping service: windows_exporter",
+                "Service windows_exporter stopped successfully." }, Send("stop\n"));
+        }
+
+        [Fact]
+        public void StopWithoutStartKeepsTheCountAtZeroAndCapitalsAreServed()
+        {
+            Assert.Equal(new[] { "received command:'stop'", "Service windows_exporter is already stopped." }, Send("stop\n"));
+            Assert.Equal(new[] { "received command:'START'", "Starting service: windows_exporter",
+                "Service windows_exporter started successfully." }, Send("START\n"));
+        }
     }
 }
