@@ -91,7 +91,8 @@ namespace windows_exporter_controller
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine($"Error: {ex.Message}");
+                    eventLog1.WriteEntry($"Error: {ex.Message}");
+                    cancellationToken.WaitHandle.WaitOne(TimeSpan.FromSeconds(1));
                 }
             }
         }
@@ -109,7 +110,7 @@ namespace windows_exporter_controller
                         // Start MUST implement a counter so that 2 instances can't stop the service
                         // that could be in use.
 
-                        if (aStartCount == 0 && sc.Status != ServiceControllerStatus.Running && sc.Status != ServiceControllerStatus.StartPending)
+                        if (sc.Status != ServiceControllerStatus.Running && sc.Status != ServiceControllerStatus.StartPending)
                         {
                             eventLog1.WriteEntry("Starting service: windows_exporter");
                             sc.Start();

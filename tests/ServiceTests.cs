@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -105,6 +106,15 @@ namespace windows_exporter_controller.Tests
             Assert.Equal(new[] { "received command:'stop'", "Service windows_exporter is already stopped." }, Send("stop\n"));
             Assert.Equal(new[] { "received command:'stop'", "Stopping service: windows_exporter",
                 "Service windows_exporter stopped successfully." }, Send("stop\n"));
+
+            // The exporter stops on its own while the count is above zero: the next start starts it again.
+            var service = new WindowExporterControllerService();
+            var processCommand = typeof(WindowExporterControllerService).GetMethod("ProcessCommand", BindingFlags.NonPublic | BindingFlags.Instance);
+            var exporter = new ServiceController("windows_exporter");
+            processCommand.Invoke(service, new object[] { "start" });
+            exporter.Stop();
+            processCommand.Invoke(service, new object[] { "start" });
+            Assert.Equal(System.ServiceProcess.ServiceControllerStatus.Running, exporter.Status);
         }
 
         [Fact]
