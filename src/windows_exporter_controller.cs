@@ -10,9 +10,9 @@ namespace windows_exporter_controller
 {
     public class WindowExporterControllerService : ServiceBase
     {
-        private const string aPipeName = "/tmp/toda_service_pipe";
+        private const string PipeName = "/tmp/toda_service_pipe";
         private CancellationTokenSource _cancellationTokenSource;
-        private int aStartCount = 0;
+        private int _startCount = 0;
 
         private System.ComponentModel.IContainer components = null;
 
@@ -65,7 +65,7 @@ namespace windows_exporter_controller
             {
                 try
                 {
-                     using (var pipeServer = new NamedPipeServerStream(aPipeName,
+                     using (var pipeServer = new NamedPipeServerStream(PipeName,
                         System.IO.Pipes.PipeDirection.In, 
                         -1, // maximum number of server instances
                         System.IO.Pipes.PipeTransmissionMode.Byte, 
@@ -121,18 +121,18 @@ namespace windows_exporter_controller
                         {
                             eventLog1.WriteEntry("Service windows_exporter is already running.");
                         }
-                        aStartCount++;
+                        _startCount++;
                     }
                     else if (string.Equals(command, "stop", StringComparison.OrdinalIgnoreCase))
                     {
                         // Stop MUST implement a counter so that 2 instances can't stop the service
                         // that could be in use.
-                        if (aStartCount > 0)
+                        if (_startCount > 0)
                         {
-                            aStartCount--;
+                            _startCount--;
                         }
 
-                        if (aStartCount == 0 && sc.Status != ServiceControllerStatus.Stopped && sc.Status != ServiceControllerStatus.StopPending)
+                        if (_startCount == 0 && sc.Status != ServiceControllerStatus.Stopped && sc.Status != ServiceControllerStatus.StopPending)
                         {
                             eventLog1.WriteEntry("Stopping service: windows_exporter");
                             sc.Stop();
