@@ -67,7 +67,7 @@ namespace windows_exporter_controller
                 {
                      using (var pipeServer = new NamedPipeServerStream(PipeName,
                         System.IO.Pipes.PipeDirection.In, 
-                        -1, // maximum number of server instances
+                        System.IO.Pipes.NamedPipeServerStream.MaxAllowedServerInstances,
                         System.IO.Pipes.PipeTransmissionMode.Byte, 
                         System.IO.Pipes.PipeOptions.Asynchronous, 
                         0, 0, pipeSecurity))
